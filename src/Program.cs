@@ -18,10 +18,10 @@ namespace AccessInstaller {
             if (MessageBox.Show("Удалить Access с этого компьютера? Локальная привязка также будет удалена.", "Удаление Access",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
-            // Access.exe and its child processes are stopped first so their files are not locked
-            // when the folder is removed.
+            // Running copies of Access.exe are stopped first so their files are not locked when
+            // the folder is removed.
             foreach (var process in Process.GetProcessesByName("Access"))
-                try { process.Kill(true); } catch { /* уже закрывается */ }
+                try { process.Kill(); } catch { /* уже закрывается */ }
             Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)
                 ?.DeleteValue("Access", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Access", false);
@@ -43,7 +43,7 @@ namespace AccessInstaller {
             // overwrite Access.exe. If a copy still holds the file, the open throws and the
             // message appears in the form.
             foreach (var process in Process.GetProcessesByName("Access"))
-                try { process.Kill(true); process.WaitForExit(3_000); } catch { /* пользователь мог закрыть приложение сам */ }
+                try { process.Kill(); process.WaitForExit(3_000); } catch { /* пользователь мог закрыть приложение сам */ }
             progress.Report(25);
             // The resource name must match the embedded payload. Without it the error text is
             // shown to the user.
@@ -54,7 +54,7 @@ namespace AccessInstaller {
             progress.Report(65);
             // The installer copies itself as the uninstaller, which is why Main looks for
             // --uninstall. Overwriting lets a reinstall replace an older copy.
-            File.Copy(Environment.ProcessPath!, UninstallerPath, true);
+            File.Copy(Application.ExecutablePath, UninstallerPath, true);
             using (var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 run.SetValue("Access", $"\"{AppPath}\" --background");
             using (var uninstall = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Access")) {
