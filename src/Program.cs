@@ -31,8 +31,9 @@ namespace AccessInstaller {
             } catch { }
             // The uninstaller runs as Access-Uninstall.exe from inside the install folder and
             // cannot delete itself. So cmd waits about 2 seconds, letting this process exit after
-            // the method returns, and then removes the folder.
-            string cleanup = $"/C timeout /T 2 /NOBREAK >NUL & rmdir /S /Q \"{InstallDirectory}\"";
+            // the method returns, and then removes the folder. The wait is ping's, as timeout
+            // fails at once in a shell with no console window.
+            string cleanup = $"/C ping -n 3 localhost >NUL & rmdir /S /Q \"{InstallDirectory}\"";
             Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe", cleanup)
                 { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
         }
